@@ -62,4 +62,18 @@ if (action === 'open') await browse('');
 else if (action === 'guide') await browse('guide');
 else if (action === 'start') await start();
 else if (action === 'stop') await stop();
-else tell(`The launcher has no action "${action}".`, 2);
+else if (action === 'port' && value === undefined) console.log(state.port);
+else if (action === 'port') {
+  const automatic = value.toLowerCase() === 'automatic';
+  let port = automatic ? 8787 : Number(value);
+  if (!automatic && !(/^\d+$/.test(value) && port >= 1025 && port <= 65535)) {
+    tell(`"${value}" is not a port from 1025 to 65535 or automatic.`, 1);
+  }
+  const was = running();
+  if (was) await stop();
+  while (automatic && !(await free(port))) port++;
+  state.port = port;
+  save();
+  if (was) await start();
+  tell(`AgentHub's address is now http://localhost:${port}/.`, 0);
+} else tell(`The launcher has no action "${action}".`, 2);
