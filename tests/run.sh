@@ -14,7 +14,7 @@ port() { node versions/1.0/launcher/launcher.mjs port; }
 # answer TITLE COMMAND...: waits for the window TITLE, focuses it and sends each xdotool command.
 answer() {
   local w
-  w=$(timeout 20 xdotool search --sync --name "^$1\$" | head -1)
+  w=$(timeout 20 xdotool search --sync --onlyvisible --name "^$1\$" | head -1)
   [ -n "$w" ] && xdotool windowfocus --sync "$w" || return 1
   shift
   for c in "$@"; do xdotool $c || return 1; done
@@ -59,7 +59,9 @@ unknown_test() { boxed 2 frobnicate; }
 incomplete_test() {
   printf 'versions\\..\\versions\\1.0\n' > current.txt && boxed 1 start \
     && printf 'versions\\1.0\n' > current.txt && mv versions/1.0/launcher/launcher.mjs . && boxed 1 start
+  local result=$?
   mv launcher.mjs versions/1.0/launcher/
+  return $result
 }
 
 check "open with no argument starts the hub and opens its address" open_test
