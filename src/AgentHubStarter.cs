@@ -44,7 +44,7 @@ internal static class AgentHubStarter
         string launcher = Path.Combine(version, "launcher", "launcher.mjs");
         if (!File.Exists(node) || !File.Exists(launcher)) return Incomplete(root);
 
-        string side;
+        string message;
         int code;
         if (action == "port")
         {
@@ -56,22 +56,22 @@ internal static class AgentHubStarter
             // Null means the dialog was cancelled or the input was rejected; either way nothing
             // runs and the exit code is 0.
             if (chosen == null) return 0;
-            code = Run(root, node, launcher, "port " + chosen, false, out side);
+            code = Run(root, node, launcher, "port " + chosen, false, out message);
             if (code < 0) return Incomplete(root);
             // The port result is shown even on success, with the icon reflecting the exit code,
             // because the user asked for a change.
-            if (side.Length > 0)
+            if (message.Length > 0)
             {
-                MessageBox.Show(side, Title, MessageBoxButtons.OK,
+                MessageBox.Show(message, Title, MessageBoxButtons.OK,
                     code == 0 ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
             }
             return code;
         }
 
-        code = Run(root, node, launcher, action, false, out side);
+        code = Run(root, node, launcher, action, false, out message);
         if (code < 0) return Incomplete(root);
         // Other actions stay silent on success and show messages only on a nonzero exit.
-        if (code != 0 && side.Length > 0) Warn(side);
+        if (code != 0 && message.Length > 0) Warn(message);
         return code;
     }
 
