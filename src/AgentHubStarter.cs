@@ -176,15 +176,15 @@ internal static class AgentHubStarter
         {
             // Only ASCII letters and digits pass, so the typed value can be appended unquoted to
             // the launcher's command line without adding spaces, quotes or extra arguments.
-            if (!char.IsLetterOrDigit(c) || c > 'z') return Ask(typed);
+            if (!char.IsLetterOrDigit(c) || c > 'z') return Refuse(typed);
         }
         // An empty field means automatic port selection.
         return typed.Length > 0 ? typed : "automatic";
     }
 
-    private static string Ask(string v)
+    private static string Refuse(string typed)
     {
-        Warn("\"" + v + "\" is not a port. Type a whole number from 1025"
+        Warn("\"" + typed + "\" is not a port. Type a whole number from 1025"
             + " to 65535, such as 8788, or automatic.");
         // Always returns null so the caller skips the change.
         return null;
